@@ -154,7 +154,7 @@ namespace CanonTauriWrapper
                 if (err != EDSDK.EDS_ERR_OK || camPtr == IntPtr.Zero)
                     return false;
 
-                return OpenSession(camPtr);
+                return OpenSession(camPtr, index);
             });
         }
 
@@ -174,7 +174,7 @@ namespace CanonTauriWrapper
             });
         }
 
-        private bool OpenSession(IntPtr camera)
+        private bool OpenSession(IntPtr camera, int index)
         {
             return Execute(() =>
             {
@@ -215,7 +215,7 @@ namespace CanonTauriWrapper
                 EDSDK.EdsDeviceInfo devInfo;
                 if (EDSDK.EdsGetDeviceInfo(_camera, out devInfo) == EDSDK.EDS_ERR_OK)
                 {
-                    SendEvent("camera_connected", new { index = 0, name = devInfo.szDeviceDescription });
+                    SendEvent("camera_connected", new { index = index, name = devInfo.szDeviceDescription });
                 }
 
                 return true;

@@ -43,7 +43,7 @@ namespace CanonTauriWrapper
 
         static async Task Main(string[] args)
         {
-            Console.OutputEncoding = System.Text.Encoding.UTF8;
+            Console.OutputEncoding = new System.Text.UTF8Encoding(false);
 
             _cameraManager = new CameraManager();
             
