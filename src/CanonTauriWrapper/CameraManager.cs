@@ -362,6 +362,7 @@ namespace CanonTauriWrapper
             {
                 _sharedMemoryFilePath = Path.Combine(Path.GetTempPath(), "funcam_liveview.bin");
                 _sharedMemoryFileStream = new FileStream(_sharedMemoryFilePath, FileMode.Create, FileAccess.ReadWrite, FileShare.ReadWrite);
+                _sharedMemoryFileStream.SetLength(5 * 1024 * 1024);
                 _mmf = MemoryMappedFile.CreateFromFile(_sharedMemoryFileStream, null, 5 * 1024 * 1024, MemoryMappedFileAccess.ReadWrite, HandleInheritability.None, false);
                 _accessor = _mmf.CreateViewAccessor(0, 5 * 1024 * 1024, MemoryMappedFileAccess.Write);
             }

@@ -7,6 +7,9 @@ using System.Text.Json;
 using System.Threading;
 using Xunit.Sdk;
 
+// One wrapper process at a time: Mono's Windows Forms sometimes fails to open the X display when several start at once.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace CanonTauriWrapper.Tests
 {
     // Runs the built CanonTauriWrapper.exe under Mono with its own cameras file (for the stand-in EDSDK)

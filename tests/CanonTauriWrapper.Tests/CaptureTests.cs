@@ -1,0 +1,119 @@
+using System;
+using System.IO;
+using System.Text.RegularExpressions;
+using Xunit;
+
+namespace CanonTauriWrapper.Tests
+{
+    public class CaptureTests
+    {
+        private static string Capture(Wrapper wrapper)
+        {
+            var answer = wrapper.Send(new { command = "capture" });
+            Assert.True(answer.GetProperty("success").GetBoolean(), answer.GetRawText());
+            string path = answer.GetProperty("path").GetString();
+            byte[] photo = File.ReadAllBytes(path);
+            Assert.Equal(new byte[] { 0xFF, 0xD8 }, new[] { photo[0], photo[1] });
+            return path;
+        }
+
+        [Fact]
+        public void CaptureSavesEachShotInTheCapturesFolderAndFailsWithoutCamera()
+        {
+            using (var wrapper = new Wrapper("Canon EOS R5"))
+            {
+                wrapper.Event("camera_connected");
+                string first = Capture(wrapper), second = Capture(wrapper);
+                try
+                {
+                    Assert.Equal(Path.Combine(Wrapper.ExeDirectory, "Captures"), Path.GetDirectoryName(first));
+                    Assert.Matches(new Regex(@"^capture_\d{8}_\d{6}_\d{3}\.JPG$"), Path.GetFileName(first));
+                    Assert.NotEqual(first, second);
+                    Assert.True(wrapper.Take(line => Wrapper.Type(line) == "setting_changed"
+                        && line.GetProperty("payload").GetProperty("name").GetString() == "available_shots").HasValue);
+                }
+                finally
+                {
+                    File.Delete(first);
+                    File.Delete(second);
+                }
+            }
+            using (var wrapper = new Wrapper())
+            {
+                var answer = wrapper.Send(new { command = "capture" });
+                Assert.False(answer.GetProperty("success").GetBoolean());
+                Assert.Equal("Camera is not connected.", answer.GetProperty("error").GetString());
+            }
+        }
+
+        [Fact]
+        public void SetOutputFolderCreatesTheFolderForTheNextCaptureAndNeedsAFolder()
+        {
+            using (var wrapper = new Wrapper("Canon EOS R5"))
+            {
+                wrapper.Event("camera_connected");
+                string folder = Path.Combine(wrapper.Dir, "shoot", "day1");
+                Assert.True(wrapper.Send(new { command = "set_output_folder", folder }).GetProperty("success").GetBoolean());
+                Assert.True(Directory.Exists(folder));
+                Assert.Equal(folder, Path.GetDirectoryName(Capture(wrapper)));
+
+                var answer = wrapper.Send(new { command = "set_output_folder" });
+                Assert.False(answer.GetProperty("success").GetBoolean());
+                Assert.Equal("Folder path is required.", answer.GetProperty("error").GetString());
+            }
+        }
+
+        [Fact]
+        public void LiveViewWritesFramesToSharedMemoryUntilStopped()
+        {
+            using (var wrapper = new Wrapper("Canon EOS R5"))
+            {
+                wrapper.Event("camera_connected");
+                Assert.True(wrapper.Send(new { command = "start_liveview" }).GetProperty("success").GetBoolean());
+                int first = wrapper.Event("liveview_updated").GetProperty("frame").GetInt32();
+                Assert.True(wrapper.Event("liveview_updated").GetProperty("frame").GetInt32() > first);
+
+                string shared = Path.Combine(wrapper.Dir, "funcam_liveview.bin");
+                using (var reader = new BinaryReader(new FileStream(shared, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+                {
+                    int length = reader.ReadInt32();
+                    Assert.True(reader.ReadInt32() >= first);
+                    byte[] jpeg = reader.ReadBytes(length);
+                    Assert.Equal(new byte[] { 0xFF, 0xD8, 0xFF, 0xD9 }, new[] { jpeg[0], jpeg[1], jpeg[length - 2], jpeg[length - 1] });
+                }
+
+                Assert.True(wrapper.Send(new { command = "stop_liveview" }).GetProperty("success").GetBoolean());
+                for (int i = 0; i < 50 && File.Exists(shared); i++)
+                    System.Threading.Thread.Sleep(100);
+                Assert.False(File.Exists(shared));
+                wrapper.Drop("liveview_updated");
+                Assert.Null(wrapper.Take(line => Wrapper.Type(line) == "liveview_updated", 1));
+            }
+        }
+
+        [Fact]
+        public void FocusNeedsLiveView()
+        {
+            var commands = new[]
+            {
+                new { command = "focus_near", level = 2, error = "Failed to focus near (live view must be running)." },
+                new { command = "focus_far", level = 3, error = "Failed to focus far (live view must be running)." },
+                new { command = "autofocus", level = 0, error = "Autofocus failed (live view must be running)." }
+            };
+            using (var wrapper = new Wrapper("Canon EOS R5"))
+            {
+                wrapper.Event("camera_connected");
+                foreach (var focus in commands)
+                {
+                    var answer = wrapper.Send(new { focus.command, focus.level });
+                    Assert.False(answer.GetProperty("success").GetBoolean(), focus.command);
+                    Assert.Equal(focus.error, answer.GetProperty("error").GetString());
+                }
+
+                wrapper.Send(new { command = "start_liveview" });
+                foreach (var focus in commands)
+                    Assert.True(wrapper.Send(new { focus.command, focus.level }).GetProperty("success").GetBoolean(), focus.command);
+            }
+        }
+    }
+}
