@@ -1,4 +1,3 @@
-using System;
 using System.IO;
 using System.Text.RegularExpressions;
 using Xunit;
@@ -9,9 +8,7 @@ namespace CanonTauriWrapper.Tests
     {
         private static string Capture(Wrapper wrapper)
         {
-            var answer = wrapper.Send(new { command = "capture" });
-            Assert.True(answer.GetProperty("success").GetBoolean(), answer.GetRawText());
-            string path = answer.GetProperty("path").GetString();
+            string path = wrapper.Accept(new { command = "capture" }).GetProperty("path").GetString();
             byte[] photo = File.ReadAllBytes(path);
             Assert.Equal(new byte[] { 0xFF, 0xD8 }, new[] { photo[0], photo[1] });
             return path;
@@ -29,8 +26,7 @@ namespace CanonTauriWrapper.Tests
                     Assert.Equal(Path.Combine(Wrapper.ExeDirectory, "Captures"), Path.GetDirectoryName(first));
                     Assert.Matches(new Regex(@"^capture_\d{8}_\d{6}_\d{3}\.JPG$"), Path.GetFileName(first));
                     Assert.NotEqual(first, second);
-                    Assert.True(wrapper.Take(line => Wrapper.Type(line) == "setting_changed"
-                        && line.GetProperty("payload").GetProperty("name").GetString() == "available_shots").HasValue);
+                    wrapper.SettingChanged("available_shots");
                 }
                 finally
                 {
@@ -40,9 +36,7 @@ namespace CanonTauriWrapper.Tests
             }
             using (var wrapper = new Wrapper())
             {
-                var answer = wrapper.Send(new { command = "capture" });
-                Assert.False(answer.GetProperty("success").GetBoolean());
-                Assert.Equal("Camera is not connected.", answer.GetProperty("error").GetString());
+                Assert.Equal("Camera is not connected.", wrapper.Refusal(new { command = "capture" }));
             }
         }
 
@@ -53,13 +47,11 @@ namespace CanonTauriWrapper.Tests
             {
                 wrapper.Event("camera_connected");
                 string folder = Path.Combine(wrapper.Dir, "shoot", "day1");
-                Assert.True(wrapper.Send(new { command = "set_output_folder", folder }).GetProperty("success").GetBoolean());
+                wrapper.Accept(new { command = "set_output_folder", folder });
                 Assert.True(Directory.Exists(folder));
                 Assert.Equal(folder, Path.GetDirectoryName(Capture(wrapper)));
 
-                var answer = wrapper.Send(new { command = "set_output_folder" });
-                Assert.False(answer.GetProperty("success").GetBoolean());
-                Assert.Equal("Folder path is required.", answer.GetProperty("error").GetString());
+                Assert.Equal("Folder path is required.", wrapper.Refusal(new { command = "set_output_folder" }));
             }
         }
 
@@ -69,7 +61,7 @@ namespace CanonTauriWrapper.Tests
             using (var wrapper = new Wrapper("Canon EOS R5"))
             {
                 wrapper.Event("camera_connected");
-                Assert.True(wrapper.Send(new { command = "start_liveview" }).GetProperty("success").GetBoolean());
+                wrapper.Accept(new { command = "start_liveview" });
                 int first = wrapper.Event("liveview_updated").GetProperty("frame").GetInt32();
                 Assert.True(wrapper.Event("liveview_updated").GetProperty("frame").GetInt32() > first);
 
@@ -82,7 +74,7 @@ namespace CanonTauriWrapper.Tests
                     Assert.Equal(new byte[] { 0xFF, 0xD8, 0xFF, 0xD9 }, new[] { jpeg[0], jpeg[1], jpeg[length - 2], jpeg[length - 1] });
                 }
 
-                Assert.True(wrapper.Send(new { command = "stop_liveview" }).GetProperty("success").GetBoolean());
+                wrapper.Accept(new { command = "stop_liveview" });
                 for (int i = 0; i < 50 && File.Exists(shared); i++)
                     System.Threading.Thread.Sleep(100);
                 Assert.False(File.Exists(shared));
@@ -105,14 +97,12 @@ namespace CanonTauriWrapper.Tests
                 wrapper.Event("camera_connected");
                 foreach (var focus in commands)
                 {
-                    var answer = wrapper.Send(new { focus.command, focus.level });
-                    Assert.False(answer.GetProperty("success").GetBoolean(), focus.command);
-                    Assert.Equal(focus.error, answer.GetProperty("error").GetString());
+                    Assert.Equal(focus.error, wrapper.Refusal(new { focus.command, focus.level }));
                 }
 
                 wrapper.Send(new { command = "start_liveview" });
                 foreach (var focus in commands)
-                    Assert.True(wrapper.Send(new { focus.command, focus.level }).GetProperty("success").GetBoolean(), focus.command);
+                    wrapper.Accept(new { focus.command, focus.level });
             }
         }
     }

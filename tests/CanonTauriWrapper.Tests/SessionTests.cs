@@ -35,14 +35,12 @@ namespace CanonTauriWrapper.Tests
             using (var wrapper = new Wrapper("Canon EOS R5", "Canon EOS 90D"))
             {
                 wrapper.Event("camera_connected");
-                Assert.True(wrapper.Send(new { command = "connect", index = 1 }).GetProperty("success").GetBoolean());
+                wrapper.Accept(new { command = "connect", index = 1 });
                 var connected = wrapper.Event("camera_connected");
                 Assert.Equal(1, connected.GetProperty("index").GetInt32());
                 Assert.Equal("Canon EOS 90D", connected.GetProperty("name").GetString());
 
-                var answer = wrapper.Send(new { command = "connect", index = 2 });
-                Assert.False(answer.GetProperty("success").GetBoolean());
-                Assert.Equal("Could not connect to camera at index 2.", answer.GetProperty("error").GetString());
+                Assert.Equal("Could not connect to camera at index 2.", wrapper.Refusal(new { command = "connect", index = 2 }));
             }
         }
 
@@ -52,7 +50,7 @@ namespace CanonTauriWrapper.Tests
             using (var wrapper = new Wrapper("Canon EOS R5"))
             {
                 wrapper.Event("camera_connected");
-                Assert.True(wrapper.Send(new { command = "disconnect" }).GetProperty("success").GetBoolean());
+                wrapper.Accept(new { command = "disconnect" });
                 wrapper.Event("camera_disconnected");
             }
         }
@@ -63,14 +61,12 @@ namespace CanonTauriWrapper.Tests
             using (var wrapper = new Wrapper("Canon EOS R5"))
             {
                 wrapper.Event("camera_connected");
-                Assert.True(wrapper.Send(new { command = "reconnect" }).GetProperty("success").GetBoolean());
+                wrapper.Accept(new { command = "reconnect" });
                 wrapper.Event("camera_disconnected");
                 wrapper.Event("camera_connected");
 
                 wrapper.SetCameras();
-                var answer = wrapper.Send(new { command = "reconnect" });
-                Assert.False(answer.GetProperty("success").GetBoolean());
-                Assert.Equal("Reconnection failed.", answer.GetProperty("error").GetString());
+                Assert.Equal("Reconnection failed.", wrapper.Refusal(new { command = "reconnect" }));
             }
         }
 
@@ -112,15 +108,10 @@ namespace CanonTauriWrapper.Tests
                 wrapper.Event("camera_connected");
                 foreach (var row in rows)
                 {
-                    Assert.True(wrapper.Send(new { row.command, row.value }).GetProperty("success").GetBoolean(), row.command);
-                    var changed = wrapper.Take(line => Wrapper.Type(line) == "setting_changed"
-                        && line.GetProperty("payload").GetProperty("name").GetString() == row.name);
-                    Assert.True(changed.HasValue, row.command);
-                    Assert.Equal(row.value, changed.Value.GetProperty("payload").GetProperty("value").GetString());
+                    wrapper.Accept(new { row.command, row.value });
+                    Assert.Equal(row.value, wrapper.SettingChanged(row.name));
 
-                    var refused = wrapper.Send(new { row.command, value = row.wrong });
-                    Assert.False(refused.GetProperty("success").GetBoolean(), row.command);
-                    Assert.Equal($"Failed to set {row.label} to '{row.wrong}' (value unsupported or camera busy).", refused.GetProperty("error").GetString());
+                    Assert.Equal($"Failed to set {row.label} to '{row.wrong}' (value unsupported or camera busy).", wrapper.Refusal(new { row.command, value = row.wrong }));
                 }
 
                 var settings = wrapper.Send(new { command = "get_camera_settings" }).GetProperty("data");
@@ -134,7 +125,7 @@ namespace CanonTauriWrapper.Tests
         {
             using (var wrapper = new Wrapper("Canon EOS R5"))
             {
-                Assert.True(wrapper.Send(new { command = "exit" }).GetProperty("success").GetBoolean());
+                wrapper.Accept(new { command = "exit" });
                 Assert.Equal(0, wrapper.WaitForExit(closeInput: false));
             }
             using (var wrapper = new Wrapper("Canon EOS R5"))

@@ -5,6 +5,7 @@ using System.IO;
 using System.Text;
 using System.Text.Json;
 using System.Threading;
+using Xunit;
 using Xunit.Sdk;
 
 // One wrapper process at a time: Mono's Windows Forms sometimes fails to open the X display when several start at once.
@@ -74,8 +75,27 @@ namespace CanonTauriWrapper.Tests
             return Take(line => Type(line) == "response") ?? throw new XunitException($"no answer to {command}");
         }
 
+        public JsonElement Accept(object command)
+        {
+            var answer = Send(command);
+            Assert.True(answer.GetProperty("success").GetBoolean(), answer.GetRawText());
+            return answer;
+        }
+
+        // Sends a command that must fail and returns its error message.
+        public string Refusal(object command)
+        {
+            var answer = Send(command);
+            Assert.False(answer.GetProperty("success").GetBoolean(), answer.GetRawText());
+            return answer.GetProperty("error").GetString();
+        }
+
         public JsonElement Event(string type, double seconds = 10) =>
             Take(line => Type(line) == type, seconds)?.GetProperty("payload") ?? throw new XunitException($"no {type} event");
+
+        public string SettingChanged(string name) =>
+            Take(line => Type(line) == "setting_changed" && line.GetProperty("payload").GetProperty("name").GetString() == name)?
+                .GetProperty("payload").GetProperty("value").GetString() ?? throw new XunitException($"no setting_changed event for {name}");
 
         // Removes and returns the first line, received or yet to come, that matches; null when none comes in time.
         public JsonElement? Take(Func<JsonElement, bool> match, double seconds = 10)
