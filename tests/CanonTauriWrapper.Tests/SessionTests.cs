@@ -45,13 +45,14 @@ namespace CanonTauriWrapper.Tests
         }
 
         [Fact]
-        public void DisconnectClosesTheSession()
+        public void DisconnectClosesTheSessionAndTheCameraStaysClosed()
         {
             using (var wrapper = new Wrapper("Canon EOS R5"))
             {
                 wrapper.Event("camera_connected");
                 wrapper.Accept(new { command = "disconnect" });
                 wrapper.Event("camera_disconnected");
+                Assert.Null(wrapper.Take(line => Wrapper.Type(line) == "camera_connected", 3));
             }
         }
 

@@ -39,6 +39,7 @@ namespace CanonTauriWrapper
     class Program
     {
         private static bool _running = true;
+        private static bool _autoConnect = true; // off after a disconnect command until the next connect or reconnect
         private static CameraManager _cameraManager;
 
         static async Task Main(string[] args)
@@ -94,14 +95,18 @@ namespace CanonTauriWrapper
             {
                 try
                 {
-                    if (!_cameraManager.IsConnected)
+                    // Check and connect on the camera thread, so that no command's connect or disconnect runs in between
+                    _cameraManager.Execute(() =>
                     {
-                        var cams = _cameraManager.ListCameras();
-                        if (cams.Count > 0)
+                        if (_autoConnect && !_cameraManager.IsConnected)
                         {
-                            _cameraManager.Connect(0);
+                            var cams = _cameraManager.ListCameras();
+                            if (cams.Count > 0)
+                            {
+                                _cameraManager.Connect(0);
+                            }
                         }
-                    }
+                    });
                 }
                 catch { }
                 Thread.Sleep(1000);
@@ -152,6 +157,7 @@ namespace CanonTauriWrapper
 
                     case "connect":
                         bool connectSuccess = _cameraManager.Connect(request.index);
+                        _autoConnect = true;
                         response.success = connectSuccess;
                         if (!connectSuccess)
                         {
@@ -160,6 +166,7 @@ namespace CanonTauriWrapper
                         break;
 
                     case "disconnect":
+                        _autoConnect = false;
                         _cameraManager.CloseSession();
                         break;
 
@@ -335,6 +342,7 @@ namespace CanonTauriWrapper
 
                     case "reconnect":
                         bool reconnectSuccess = _cameraManager.Reconnect();
+                        _autoConnect = true;
                         response.success = reconnectSuccess;
                         if (!reconnectSuccess)
                         {
