@@ -596,23 +596,23 @@ namespace CanonTauriWrapper
                 if (!_isConnected || _camera == IntPtr.Zero) return dict;
 
                 uint val = 0;
-                if (EDSDK.EdsGetPropertyData(_camera, EDSDK.kEdsPropID_ISOSpeed, 0, out val) == 0) dict["iso"] = MapIsoToString(val);
-                if (EDSDK.EdsGetPropertyData(_camera, EDSDK.kEdsPropID_Av, 0, out val) == 0) dict["aperture"] = MapAvToString(val);
-                if (EDSDK.EdsGetPropertyData(_camera, EDSDK.kEdsPropID_Tv, 0, out val) == 0) dict["shutter"] = MapTvToString(val);
-                if (EDSDK.EdsGetPropertyData(_camera, EDSDK.kEdsPropID_WhiteBalance, 0, out val) == 0) dict["wb"] = MapWbToString(val);
-                if (EDSDK.EdsGetPropertyData(_camera, EDSDK.kEdsPropID_AEModeSelect, 0, out val) == 0) dict["ae_mode"] = MapAeModeToString(val);
-                if (EDSDK.EdsGetPropertyData(_camera, EDSDK.kEdsPropID_DriveMode, 0, out val) == 0) dict["drive_mode"] = MapDriveModeToString(val);
-                if (EDSDK.EdsGetPropertyData(_camera, EDSDK.kEdsPropID_MeteringMode, 0, out val) == 0) dict["metering_mode"] = MapMeteringModeToString(val);
-                if (EDSDK.EdsGetPropertyData(_camera, EDSDK.kEdsPropID_AFMode, 0, out val) == 0) dict["af_mode"] = MapAfModeToString(val);
-                if (EDSDK.EdsGetPropertyData(_camera, EDSDK.kEdsPropID_ExposureCompensation, 0, out val) == 0) dict["exposure_comp"] = MapExposureCompToString(val);
-                if (EDSDK.EdsGetPropertyData(_camera, EDSDK.kEdsPropID_ImageQuality, 0, out val) == 0) dict["image_quality"] = MapImageQualityToString(val);
-                if (EDSDK.EdsGetPropertyData(_camera, EDSDK.kEdsPropID_PictureStyle, 0, out val) == 0) dict["picture_style"] = MapPictureStyleToString(val);
-                if (EDSDK.EdsGetPropertyData(_camera, PropIdAspect, 0, out val) == 0) dict["aspect"] = MapAspectToString(val);
-                if (EDSDK.EdsGetPropertyData(_camera, EDSDK.kEdsPropID_BatteryLevel, 0, out val) == 0)
+                if (EDSDK.EdsGetPropertyData(_camera, EDSDK.kEdsPropID_ISOSpeed, 0, out val) == EDSDK.EDS_ERR_OK) dict["iso"] = MapIsoToString(val);
+                if (EDSDK.EdsGetPropertyData(_camera, EDSDK.kEdsPropID_Av, 0, out val) == EDSDK.EDS_ERR_OK) dict["aperture"] = MapAvToString(val);
+                if (EDSDK.EdsGetPropertyData(_camera, EDSDK.kEdsPropID_Tv, 0, out val) == EDSDK.EDS_ERR_OK) dict["shutter"] = MapTvToString(val);
+                if (EDSDK.EdsGetPropertyData(_camera, EDSDK.kEdsPropID_WhiteBalance, 0, out val) == EDSDK.EDS_ERR_OK) dict["wb"] = MapWbToString(val);
+                if (EDSDK.EdsGetPropertyData(_camera, EDSDK.kEdsPropID_AEModeSelect, 0, out val) == EDSDK.EDS_ERR_OK) dict["ae_mode"] = MapAeModeToString(val);
+                if (EDSDK.EdsGetPropertyData(_camera, EDSDK.kEdsPropID_DriveMode, 0, out val) == EDSDK.EDS_ERR_OK) dict["drive_mode"] = MapDriveModeToString(val);
+                if (EDSDK.EdsGetPropertyData(_camera, EDSDK.kEdsPropID_MeteringMode, 0, out val) == EDSDK.EDS_ERR_OK) dict["metering_mode"] = MapMeteringModeToString(val);
+                if (EDSDK.EdsGetPropertyData(_camera, EDSDK.kEdsPropID_AFMode, 0, out val) == EDSDK.EDS_ERR_OK) dict["af_mode"] = MapAfModeToString(val);
+                if (EDSDK.EdsGetPropertyData(_camera, EDSDK.kEdsPropID_ExposureCompensation, 0, out val) == EDSDK.EDS_ERR_OK) dict["exposure_comp"] = MapExposureCompToString(val);
+                if (EDSDK.EdsGetPropertyData(_camera, EDSDK.kEdsPropID_ImageQuality, 0, out val) == EDSDK.EDS_ERR_OK) dict["image_quality"] = MapImageQualityToString(val);
+                if (EDSDK.EdsGetPropertyData(_camera, EDSDK.kEdsPropID_PictureStyle, 0, out val) == EDSDK.EDS_ERR_OK) dict["picture_style"] = MapPictureStyleToString(val);
+                if (EDSDK.EdsGetPropertyData(_camera, PropIdAspect, 0, out val) == EDSDK.EDS_ERR_OK) dict["aspect"] = MapAspectToString(val);
+                if (EDSDK.EdsGetPropertyData(_camera, EDSDK.kEdsPropID_BatteryLevel, 0, out val) == EDSDK.EDS_ERR_OK)
                     dict["battery_level"] = val == 0xFFFFFFFF ? "AC Adapter" : $"{val}%";
-                if (EDSDK.EdsGetPropertyData(_camera, EDSDK.kEdsPropID_AvailableShots, 0, out val) == 0)
+                if (EDSDK.EdsGetPropertyData(_camera, EDSDK.kEdsPropID_AvailableShots, 0, out val) == EDSDK.EDS_ERR_OK)
                     dict["available_shots"] = val.ToString();
-                if (EDSDK.EdsGetPropertyData(_camera, PropIdTempStatus, 0, out val) == 0)
+                if (EDSDK.EdsGetPropertyData(_camera, PropIdTempStatus, 0, out val) == EDSDK.EDS_ERR_OK)
                     dict["temp_status"] = val == 1 ? "Warning" : (val == 0 ? "Normal" : "Critical");
 
                 return dict;
