@@ -1,11 +1,7 @@
 using System;
-using System.IO.MemoryMappedFiles;
-using System.Linq;
-using System.Runtime.InteropServices;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
-using System.Windows.Forms;
 
 namespace CanonTauriWrapper
 {
@@ -151,8 +147,7 @@ namespace CanonTauriWrapper
                 switch (request.command.ToLower())
                 {
                     case "list_cameras":
-                        var cameras = _cameraManager.ListCameras();
-                        response.data = cameras;
+                        response.data = _cameraManager.ListCameras();
                         break;
 
                     case "connect":
@@ -181,8 +176,7 @@ namespace CanonTauriWrapper
                     case "capture":
                         try
                         {
-                            var path = await _cameraManager.CapturePhotoAsync();
-                            response.path = path;
+                            response.path = await _cameraManager.CapturePhotoAsync();
                         }
                         catch (Exception ex)
                         {
