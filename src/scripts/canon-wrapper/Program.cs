@@ -308,27 +308,27 @@ namespace CanonTauriWrapper
                         break;
 
                     case "focus_near":
-                        bool fnSuccess = _cameraManager.FocusNear(request.level);
-                        response.success = fnSuccess;
-                        if (!fnSuccess)
+                        bool focusNearSuccess = _cameraManager.FocusNear(request.level);
+                        response.success = focusNearSuccess;
+                        if (!focusNearSuccess)
                         {
                             response.error = "Failed to focus near (live view must be running).";
                         }
                         break;
 
                     case "focus_far":
-                        bool ffSuccess = _cameraManager.FocusFar(request.level);
-                        response.success = ffSuccess;
-                        if (!ffSuccess)
+                        bool focusFarSuccess = _cameraManager.FocusFar(request.level);
+                        response.success = focusFarSuccess;
+                        if (!focusFarSuccess)
                         {
                             response.error = "Failed to focus far (live view must be running).";
                         }
                         break;
 
                     case "autofocus":
-                        bool afFocusSuccess = _cameraManager.Autofocus();
-                        response.success = afFocusSuccess;
-                        if (!afFocusSuccess)
+                        bool autofocusSuccess = _cameraManager.Autofocus();
+                        response.success = autofocusSuccess;
+                        if (!autofocusSuccess)
                         {
                             response.error = "Autofocus failed (live view must be running).";
                         }
